@@ -584,7 +584,7 @@ namespace mivira
 
             // The node is added under its fixed name with no internal mode, so GetNodeOrNull can
             // find it by that name on later calls.
-            body.AddChild(overlay, forceReadableName: false, InternalMode.Disabled);
+            body.AddChild(overlay, forceReadableName: false, Node.InternalMode.Disabled);
             var descriptionLabel = FindControlNode(body, "DescriptionLabel");
             if (descriptionLabel != null)
             {

@@ -109,8 +109,6 @@ public sealed class StringName
 
     public static implicit operator StringName(string name) => new(name);
 
-    public static implicit operator string(StringName name) => name._name;
-
     public override string ToString() => _name;
 }
 

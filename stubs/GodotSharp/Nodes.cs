@@ -22,8 +22,6 @@ public class Node : GodotObject
     {
     }
 
-    public bool IsInsideTree() => _insideTree;
-
     public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
     {
         node._parent = this;

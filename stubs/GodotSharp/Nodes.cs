@@ -49,7 +49,7 @@ public class Node : GodotObject
         Node? node = this;
         foreach (var name in path.ToString().Split('/'))
         {
-            node = name == ".." ? node?._parent : node?._children.Find(child => child.Name.ToString() == name);
+            node = node?._children.Find(child => child.Name.ToString() == name);
         }
 
         return (node as T)!;

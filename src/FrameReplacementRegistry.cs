@@ -50,8 +50,9 @@ internal static class FrameReplacementRegistry
                 Entries[Normalize(entry.CardId)] = entry;
             }
         }
-        catch
+        catch (Exception ex)
         {
+            GD.PushWarning($"[{MainFile.ModId}] Failed to load frame replacements: {ex.Message}");
             Entries.Clear();
         }
     }

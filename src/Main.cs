@@ -176,8 +176,9 @@ namespace mivira
         private static void Postfix(ref Color __result, CardRarity rarity)
         {
             // Depends only on the rarity argument and the stack test. It never consults the frame
-            // registry, unlike the Rarity postfix.
-            if (rarity == CardRarity.Ancient || !CardUiModeSpoofPatch.ShouldSpoofForUi())
+            // registry: a flagged card reaches it as Ancient through the Rarity postfix, and so
+            // does a card that is really Ancient.
+            if (rarity != CardRarity.Ancient || !CardUiModeSpoofPatch.ShouldSpoofForUi())
             {
                 return;
             }
@@ -233,9 +234,9 @@ namespace mivira
 
         /// <summary>
         /// The order of steps matters. ApplyAncientModeState sets which mode's layers are shown and
-        /// fills empty ancient layers with default art. ApplyLayer then swaps in configured art and
-        /// forces each successfully textured layer visible. ApplyFrameLayerVisibilityState runs
-        /// afterwards so explicit visibility flags override that forced visibility. The ancient
+        /// fills empty ancient layers with default art. ApplyLayer then swaps in configured art,
+        /// leaving each layer's visibility as the mode step set it. ApplyFrameLayerVisibilityState
+        /// runs afterwards so explicit visibility flags override the mode step. The ancient
         /// border, banner and highlight get the same paths as their normal counterparts.
         /// </summary>
         private static void ApplyOverrides(NCard __instance)
@@ -484,8 +485,8 @@ namespace mivira
         }
 
         /// <summary>
-        /// A blank path or a failed load leaves the current texture or material untouched. A
-        /// texture that loads also makes the layer visible, even if the mode step had hidden it.
+        /// A blank path or a failed load leaves the current texture or material untouched. The
+        /// layer keeps the visibility that the mode step gave it.
         /// </summary>
         private static void ApplyLayer(TextureRect textureRect, string texturePath, string materialPath)
         {
@@ -500,7 +501,6 @@ namespace mivira
                 if (texture != null)
                 {
                     textureRect.Texture = texture;
-                    textureRect.Visible = true;
                 }
             }
 

@@ -46,7 +46,7 @@ internal static class Game
               "highlightVisible":true,"textBackgroundVisible":false,"typePlaqueVisible":false,
               "typeLabelVisible":true,"infectionOverlayVisible":true},
              {"cardId":"mivira.Tests.NormalFrameCard","frame":"res://art/frame.png","frameVisible":true,
-              "portraitBorder":"res://art/border.png","portraitBorderVisible":false,
+              "bannerTexture":"res://art/banner.png","portraitBorder":"res://art/border.png","portraitBorderVisible":false,
               "ancientTextBg":"res://art/textbg.png","textBackgroundMaterial":"res://art/textbg.tres"},
              {"cardId":"mivira.Tests.CoverCard","textBackgroundVisible":false},
              {"cardId":"mivira.Tests.TextCard","descriptionVisible":false}]

@@ -85,15 +85,15 @@ public class JobTests
     public void Rarity_IsAncientToTheGamesCardCodeForAnAncientUiCard()
     {
         Assert.Equal(CardRarity.Rare, new AncientUiCard().Rarity);
-        Assert.Equal(BannerColor(CardRarity.Ancient), TinyBanner(new AncientUiCard()));
+        Assert.Equal(Gold, TinyBanner(new AncientUiCard()));
     }
 
     [Fact]
-    public void TinyCardBanner_IsGoldWhenCardCodeAsksForARarityThatIsNotAncient()
+    public void TinyCardBanner_IsGoldOnlyWhenCardCodeAsksForTheAncientColour()
     {
-        Assert.Equal(Gold, TinyBanner(new PlainCard()));
-        Assert.NotEqual(Gold, TinyBanner(new AncientCard()));
-        Assert.NotEqual(Gold, BannerColor(CardRarity.Common));
+        Assert.Equal(Gold, TinyBanner(new AncientCard()));
+        Assert.Equal(BannerColor(CardRarity.Common), TinyBanner(new PlainCard()));
+        Assert.NotEqual(Gold, BannerColor(CardRarity.Ancient));
     }
 
     [Fact]

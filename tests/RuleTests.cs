@@ -47,10 +47,10 @@ public class RuleTests
     }
 
     [Fact]
-    public void NormalMode_FlagsOverrideForcedLayersAndTheTextBackgroundWrapsDescriptionAndPlaque()
+    public void NormalMode_KeepsAncientLayersHiddenAppliesFlagsAndTheTextBackgroundWrapsDescriptionAndPlaque()
     {
         var card = Game.Show(new NormalFrameCard());
-        Assert.Equal("Frame", card.Shown("Frame", "AncientBorder", "PortraitBorder"));
+        Assert.Equal("Frame,Banner", card.Shown("Frame", "AncientBorder", "PortraitBorder", "Banner", "AncientBanner", "AncientTextBg"));
         Assert.Equal("res://art/border.png", card.TexturePath("PortraitBorder"));
 
         var overlay = card.Body.Find<TextureRect>(Overlay);
@@ -75,7 +75,7 @@ public class RuleTests
         try
         {
             var bad = Game.Registries.ToDictionary(file => file.Key, _ => "{");
-            Assert.Equal(3, Reload(bad).Split("WARNING:").Length - 1);
+            Assert.Equal(4, Reload(bad).Split("WARNING:").Length - 1);
             Assert.False(AnyListed());
 
             Assert.Equal(string.Empty, Reload(new Dictionary<string, string>()));

@@ -486,7 +486,7 @@ namespace mivira
 
         /// <summary>
         /// A blank path or a failed load leaves the current texture or material untouched. The
-        /// layer keeps the visibility that the mode step gave it.
+        /// layer's visibility is left as it is.
         /// </summary>
         private static void ApplyLayer(TextureRect textureRect, string texturePath, string materialPath)
         {

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Godot;
-using mivira;
 using HarmonyLib;
 using MegaCrit.Sts2.Core.Entities.Cards;
 using MegaCrit.Sts2.Core.HoverTips;
@@ -162,7 +161,7 @@ namespace mivira
             {
                 // A failed inspection is logged and treated as a non-UI caller, so the real rarity
                 // is kept.
-                GD.PushWarning("[galdador.2] CardUiModeSpoofPatch stack inspect failed: " + ex.Message);
+                GD.PushWarning($"[{MainFile.ModId}] CardUiModeSpoofPatch stack inspect failed: {ex.Message}");
             }
 
             return false;
@@ -239,9 +238,9 @@ namespace mivira
         /// runs afterwards so explicit visibility flags override the mode step. The ancient
         /// border, banner and highlight get the same paths as their normal counterparts.
         /// </summary>
-        private static void ApplyOverrides(NCard __instance)
+        private static void ApplyOverrides(NCard cardNode)
         {
-            var model = __instance.Model;
+            var model = cardNode.Model;
             if (model == null)
             {
                 return;
@@ -253,19 +252,19 @@ namespace mivira
                 return;
             }
 
-            ApplyAncientModeState(__instance, entry);
-            ApplyLayer(FrameField, __instance, entry.Frame, entry.FrameMaterial);
-            ApplyLayer(BannerField, __instance, entry.BannerTexture, entry.BannerMaterial);
-            ApplyLayer(PortraitBorderField, __instance, entry.PortraitBorder, entry.PortraitBorderMaterial);
+            ApplyAncientModeState(cardNode, entry);
+            ApplyLayer(FrameField, cardNode, entry.Frame, entry.FrameMaterial);
+            ApplyLayer(BannerField, cardNode, entry.BannerTexture, entry.BannerMaterial);
+            ApplyLayer(PortraitBorderField, cardNode, entry.PortraitBorder, entry.PortraitBorderMaterial);
             // The empty material path means ApplyLayer never replaces the energy icon's material.
-            ApplyLayer(EnergyIconField, __instance, entry.EnergyIcon, string.Empty);
-            ApplyLayer(FindTextureRectField(__instance, "CardHighlight"), entry.Highlight, entry.HighlightMaterial);
-            ApplyLayer(FindTextureRectNode(__instance, "AncientBorder"), entry.Frame, entry.FrameMaterial);
-            ApplyLayer(FindTextureRectNode(__instance, "AncientBanner"), entry.BannerTexture, entry.BannerMaterial);
-            ApplyLayer(FindTextureRectNode(__instance, "AncientTextBg"), entry.AncientTextBackground, entry.TextBackgroundMaterial);
-            ApplyLayer(FindTextureRectNode(__instance, "AncientHighlight"), entry.Highlight, entry.HighlightMaterial);
-            ApplyFrameLayerVisibilityState(__instance, entry);
-            ApplyInfectionOverlayVisibility(__instance, entry);
+            ApplyLayer(EnergyIconField, cardNode, entry.EnergyIcon, string.Empty);
+            ApplyLayer(FindTextureRectField(cardNode, "CardHighlight"), entry.Highlight, entry.HighlightMaterial);
+            ApplyLayer(FindTextureRectNode(cardNode, "AncientBorder"), entry.Frame, entry.FrameMaterial);
+            ApplyLayer(FindTextureRectNode(cardNode, "AncientBanner"), entry.BannerTexture, entry.BannerMaterial);
+            ApplyLayer(FindTextureRectNode(cardNode, "AncientTextBg"), entry.AncientTextBackground, entry.TextBackgroundMaterial);
+            ApplyLayer(FindTextureRectNode(cardNode, "AncientHighlight"), entry.Highlight, entry.HighlightMaterial);
+            ApplyFrameLayerVisibilityState(cardNode, entry);
+            ApplyInfectionOverlayVisibility(cardNode, entry);
         }
 
         /// <summary>
@@ -277,8 +276,8 @@ namespace mivira
         private static void ApplyAncientModeState(NCard cardNode, FrameReplacementRegistry.FrameReplacementEntry entry)
         {
             bool useAncient = IsAncientUiEnabled(cardNode, entry);
-            var normalPortraitField = PortraitField?.GetValue(cardNode) as TextureRect;
-            var ancientPortraitField = AncientPortraitField?.GetValue(cardNode) as TextureRect ?? FindTextureRectNode(cardNode, "AncientPortrait");
+            var normalPortrait = PortraitField?.GetValue(cardNode) as TextureRect;
+            var ancientPortrait = AncientPortraitField?.GetValue(cardNode) as TextureRect ?? FindTextureRectNode(cardNode, "AncientPortrait");
             var normalFrame = FrameField?.GetValue(cardNode) as TextureRect;
             var normalBanner = BannerField?.GetValue(cardNode) as TextureRect;
             var normalPortraitBorder = PortraitBorderField?.GetValue(cardNode) as TextureRect;
@@ -292,12 +291,12 @@ namespace mivira
             // AnimatedSprite2D.
             var fire = FindNodeByName(cardNode, "Fire") as AnimatedSprite2D;
 
-            SetVisible(normalPortraitField, !useAncient);
+            SetVisible(normalPortrait, !useAncient);
             SetVisible(normalFrame, !useAncient);
             SetVisible(normalBanner, !useAncient);
             SetVisible(normalPortraitBorder, !useAncient);
             SetVisible(normalHighlight, !useAncient);
-            SetVisible(ancientPortraitField, useAncient);
+            SetVisible(ancientPortrait, useAncient);
 
             SetVisible(ancientBorder, useAncient);
             SetVisible(ancientBanner, useAncient);

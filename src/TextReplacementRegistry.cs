@@ -218,7 +218,7 @@ internal static class TextReplacementRegistry
 		}
 		catch (Exception exception)
 		{
-			GD.PushWarning($"[galdador.2] Failed to load text replacements: {exception.Message}");
+			GD.PushWarning($"[{MainFile.ModId}] Failed to load text replacements: {exception.Message}");
 			Entries.Clear();
 		}
 	}

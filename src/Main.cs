@@ -670,12 +670,9 @@ namespace mivira
             bool shouldRender = plaqueVisible || labelVisible;
             SetVisible(typePlaque, shouldRender);
 
-            if (typePlaque is CanvasItem typePlaqueCanvasItem)
-            {
-                typePlaqueCanvasItem.SelfModulate = plaqueVisible
-                    ? Colors.White
-                    : new Color(1f, 1f, 1f, 0f);
-            }
+            typePlaque.SelfModulate = plaqueVisible
+                ? Colors.White
+                : Colors.Transparent;
         }
 
         private static Control FindCardBodyControl(NCard cardNode, string nodeName)

@@ -94,8 +94,7 @@ internal static class PortraitPatch
             SetTexture(AncientPortraitField?.GetValue(card), texture);
 
             // Ensure the CanvasGroup uses its original mask material so portrait stays on top
-            var canvasGroup = PortraitCanvasGroupField?.GetValue(card);
-            if (canvasGroup is CanvasItem canvasItem)
+            if (PortraitCanvasGroupField?.GetValue(card) is CanvasItem canvasItem)
             {
                 var mask = GD.Load<Material>("res://scenes/cards/card_canvas_group_mask_material.tres");
                 if (mask != null)

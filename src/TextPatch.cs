@@ -337,7 +337,7 @@ internal static class TextPatch
 		}
 
 		string cardId = model.GetType().FullName ?? model.GetType().Name;
-		return !FrameReplacementRegistry.TryGetEntry(cardId, out var entry) ? true : entry.DescriptionVisible ?? true;
+		return !FrameReplacementRegistry.TryGetEntry(cardId, out var entry) || (entry.DescriptionVisible ?? true);
 	}
 
 	private static void RemoveAllFormatOverlays(NCard cardNode)

@@ -39,15 +39,14 @@ internal static class TypePlaquePositionPatch
 			return;
 		}
 
-		object? plaque = TypePlaqueField?.GetValue(__instance);
-		if (plaque is not NinePatchRect ninePatch)
+		if (TypePlaqueField?.GetValue(__instance) is not NinePatchRect ninePatch)
 		{
 			return;
 		}
 
 		float controlHalfHeight = NCard.defaultSize.Y * 0.5f;
 		Vector2 current = ninePatch.Position;
-		current.Y = controlHalfHeight - ninePatch.Size.Y - Mathf.Max(0f, BottomMargin);
+		current.Y = controlHalfHeight - ninePatch.Size.Y - BottomMargin;
 		ninePatch.Position = current;
 	}
 }

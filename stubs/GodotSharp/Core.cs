@@ -136,6 +136,8 @@ public record struct Color(float R, float G, float B, float A = 1f)
 public static class Colors
 {
     public static Color White => new(1f, 1f, 1f);
+
+    public static Color Transparent => new(1f, 1f, 1f, 0f);
 }
 
 public static class Mathf

@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
 
-#pragma warning disable CS8618
-
 [assembly: IgnoresAccessChecksTo("0Harmony")]
 [assembly: IgnoresAccessChecksTo("GodotSharp")]
 [assembly: IgnoresAccessChecksTo("sts2")]
